@@ -1,0 +1,4 @@
+namespace CalsaRix.Core
+{
+    public enum PrinterMode { None, Network, Windows }
+}

@@ -1,0 +1,4 @@
+namespace CalsaRix.Views
+{
+    public interface IPage { void OnShown(); }
+}
