@@ -291,9 +291,3 @@ public partial class MainWindow : Window
         if (!_forceClose && !Session.IsExiting) Session.Exit();
     }
 }
-
-/// <summary>Seiten lösen bei Anzeige eine Aktualisierung aus.</summary>
-public interface IPage
-{
-    void OnShown();
-}
