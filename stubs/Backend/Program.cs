@@ -96,7 +96,7 @@ IResult Handle(JsonObject body, string token)
         {
             if (order == null) return Fail(404, "Bestellung nicht gefunden.");
             var status = body["status"]?.GetValue<string>();
-            if (status != null && !new[] { "new", "preparing", "ready", "done", "cancelled" }.Contains(status))
+            if (status != null && !Fmt.OrderStatuses.Any(s => s.Key == status))
                 return Fail(400, "Unbekannter Status.");
             var mail = "";
             if (status != null && status != order.Status && status is "preparing" or "cancelled")
@@ -121,7 +121,7 @@ IResult Handle(JsonObject body, string token)
             var res = state.Reservations.FirstOrDefault(r => r.Id == Str(body, "id"));
             var status = Str(body, "status");
             if (res == null) return Fail(404, "Reservierung nicht gefunden.");
-            if (status is not ("pending" or "confirmed" or "cancelled")) return Fail(400, "Unbekannter Status.");
+            if (!Fmt.ReservationStatuses.Any(s => s.Key == status)) return Fail(400, "Unbekannter Status.");
             var mail = status != res.Status && status != "pending" && res.Email.Length > 0;
             res.Status = status;
             return Save(state, new { mail });
@@ -188,7 +188,9 @@ object Config(State state) => new ServerConfig
 
 static string Str(JsonObject body, string key) => body[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
 
-static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+static string Now() => Stamp(DateTimeOffset.UtcNow);
+
+static string Stamp(DateTimeOffset t) => t.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
 // Day offsets (0 = today) become dates, "created" minutes ago becomes a UTC time stamp.
 static string Seed(string text)
@@ -198,8 +200,7 @@ static string Seed(string text)
         foreach (var item in seed[list]!.AsArray().Select(n => n!.AsObject()))
         {
             item["date"] = Fmt.Ymd(Fmt.Today.AddDays(item["date"]!.GetValue<int>()));
-            item["created"] = DateTimeOffset.UtcNow.AddMinutes(-item["created"]!.GetValue<int>())
-                .ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            item["created"] = Stamp(DateTimeOffset.UtcNow.AddMinutes(-item["created"]!.GetValue<int>()));
         }
     return seed.ToJsonString();
 }

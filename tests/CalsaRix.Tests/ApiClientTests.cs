@@ -110,6 +110,28 @@ public class ApiClientTests
     }
 
     [Fact]
+    public async Task Polled_pending_items_become_the_notification_texts()
+    {
+        var today = Fmt.Ymd(Fmt.Today);
+        using var api = Client(new Handler(_ => Reply(HttpStatusCode.OK, $$$"""
+            {"ok":true,"since":"2026-12-10T12:00:00Z","newOrders":[{"id":"o1","nr":"1042"}],"pending":{
+             "orders":[{"id":"o1","nr":"1042","method":"delivery","date":"{{{today}}}","time":"18:30","payment":"transfer","total":23.5,
+                        "customer":{"first":"Anna","last":"Berg","phone":"0171"}}],
+             "reservations":[{"id":"r1","date":"{{{today}}}","time":"19:00","persons":4,"first":"Paul","last":"Kern","note":"Fenster"}]}}
+            """)));
+
+        var poll = await api.PollAsync("");
+
+        Assert.Equal("2026-12-10T12:00:00Z", poll.Since);
+        var order = NotifItem.From(Assert.Single(poll.Pending.Orders));
+        Assert.Equal(("o:o1", "Neue Bestellung 1042", "Anna Berg · 0171"), (order.Key, order.Title, order.Line1));
+        Assert.Equal("Lieferung Heute 18:30 Uhr · 23,50 € · Überweisung", order.Line2);
+        var res = NotifItem.From(Assert.Single(poll.Pending.Reservations));
+        Assert.Equal(("r:r1", "Neue Reservierung · 4 Pers.", "Heute 19:00 Uhr · „Fenster“"), (res.Key, res.Title, res.Line2));
+        Assert.Equal("Bestätigen", res.ActionLabel);
+    }
+
+    [Fact]
     public async Task An_error_answer_becomes_an_ApiException_and_login_true_ends_the_session()
     {
         var h = new Handler(b => (string)b["action"]! switch

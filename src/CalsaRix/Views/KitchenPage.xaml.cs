@@ -61,8 +61,11 @@ public partial class KitchenPage : UserControl, IPage, IDisposable
         var open = cards.Count(c => c.NotReady);
         CountText.Text = open == 1 ? "1 Bestellung offen" : $"{open} Bestellungen offen";
         EmptyText.Visibility = cards.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        FullscreenIcon.Text = Window.GetWindow(this) is MainWindow { IsFullscreen: true } ? Icons.Compress : Icons.Expand;
+        ShowFullscreenIcon();   // Esc im Hauptfenster beendet das Vollbild auch ohne diese Seite
     }
+
+    void ShowFullscreenIcon()
+        => FullscreenIcon.Text = Window.GetWindow(this) is MainWindow { IsFullscreen: true } ? Icons.Compress : Icons.Expand;
 
     async void Ready_Click(object sender, RoutedEventArgs e) => await SetStatusAsync(sender, "ready");
 
@@ -93,7 +96,7 @@ public partial class KitchenPage : UserControl, IPage, IDisposable
     {
         if (Window.GetWindow(this) is not MainWindow w) return;
         w.SetFullscreen(!w.IsFullscreen);
-        FullscreenIcon.Text = w.IsFullscreen ? Icons.Compress : Icons.Expand;
+        ShowFullscreenIcon();
     }
 
     public void Dispose() => _auto.Stop();
