@@ -77,7 +77,7 @@ public sealed class EscPos
             {
                 if (line.Length > 0) { yield return line.ToString(); line.Clear(); w = width - indent; }
                 yield return word[..w];
-                word = word[w..];
+                word = word[w..]; w = width - indent;
             }
             if (line.Length + (line.Length > 0 ? 1 : 0) + word.Length > w)
             {

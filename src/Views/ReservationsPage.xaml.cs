@@ -44,9 +44,10 @@ public partial class ReservationsPage : UserControl, IPage, IDisposable
     {
         if (_loading) return;
         _loading = true;
-        try { _items = (await Session.Api.ReservationsAsync(DayNavigator.Day)).Reservations; Render(); }
+        var day = DayNavigator.Day;
+        try { var result = await Session.Api.ReservationsAsync(day); if (day == DayNavigator.Day) { _items = result.Reservations; Render(); } }
         catch (ApiException ex) { if (!ex.IsNetwork) Session.Toast(ex.Message, true); }
-        finally { _loading = false; }
+        finally { _loading = false; if (day != DayNavigator.Day) _ = LoadAsync(); }   // Tag während des Ladens gewechselt
     }
 
     private void Render()

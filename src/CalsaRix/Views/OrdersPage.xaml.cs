@@ -55,9 +55,11 @@ public partial class OrdersPage : UserControl, IPage, IDisposable
     {
         if (_loading) return;
         _loading = true;
+        var day = DayNavigator.Day;
         try
         {
-            var result = await Session.Api.OrdersAsync(DayNavigator.Day);
+            var result = await Session.Api.OrdersAsync(day);
+            if (day != DayNavigator.Day) return;   // inzwischen anderer Tag gewählt: unten neu laden
             _orders = result.Orders;
             _unpaidOther = result.UnpaidOtherDays;
             Render();
@@ -69,6 +71,7 @@ public partial class OrdersPage : UserControl, IPage, IDisposable
         finally
         {
             _loading = false;
+            if (day != DayNavigator.Day) LoadAsync();
         }
     }
 

@@ -49,8 +49,8 @@ public partial class MainWindow : Window
         _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); FadeToast(0); };
 
         Session.Poller.Updated += OnPolled;
-        Session.Poller.ConnectionChanged += on => OfflineBanner.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
-        Session.Updater.UpdateReady += v => Dispatcher.BeginInvoke(() => ShowUpdate(v));
+        Session.Poller.ConnectionChanged += OnConnectionChanged;
+        Session.Updater.UpdateReady += OnUpdateReady;
         if (Session.Updater.ReadyVersion is { } ready) ShowUpdate(ready);
 
         MaintBanner.Visibility = Session.Config.Maintenance ? Visibility.Visible : Visibility.Collapsed;
@@ -124,9 +124,11 @@ public partial class MainWindow : Window
         var visible = Session.PendingVisible();
         SetBadge(BellBadge, BellBadgeText, visible.Count);
         MaintBanner.Visibility = Session.Poller.Maintenance ? Visibility.Visible : Visibility.Collapsed;
-        Title = (p.Orders.Count + p.Reservations.Count > 0 ? $"({p.Orders.Count + p.Reservations.Count}) " : "") + "Lindenhof";
+        Title = (p.Orders.Count + p.Reservations.Count > 0 ? $"({p.Orders.Count + p.Reservations.Count}) " : "") + (IsKitchen ? "Lindenhof – Küche" : "Lindenhof");
         if (NotifPopup.IsOpen) RenderNotifications();
     }
+
+    void OnConnectionChanged(bool on) => OfflineBanner.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
 
     static void SetBadge(Border b, TextBlock t, int n)
     {
@@ -214,6 +216,8 @@ public partial class MainWindow : Window
 
     // ---------- Update ----------
 
+    void OnUpdateReady(string version) => Dispatcher.BeginInvoke(() => ShowUpdate(version));
+
     void ShowUpdate(string version)
     {
         UpdateText.Text = "Neue Version " + version + " verfügbar. Jetzt herunterladen und installieren?";
@@ -286,6 +290,8 @@ public partial class MainWindow : Window
     {
         _clock.Stop();
         Session.Poller.Updated -= OnPolled;
+        Session.Poller.ConnectionChanged -= OnConnectionChanged;
+        Session.Updater.UpdateReady -= OnUpdateReady;
         foreach (var p in _pages.Values) (p as IDisposable)?.Dispose();
         base.OnClosed(e);
         if (!_forceClose && !Session.IsExiting) Session.Exit();
