@@ -22,6 +22,7 @@ public partial class MainWindow : Window
     /// <summary>Aktuell sichtbare Seite ("orders", "reservations", "kitchen", "settings").</summary>
     public string CurrentPage { get; private set; } = "";
     bool IsKitchen => Session.User.IsKitchen;
+    string BaseTitle => IsKitchen ? "Lindenhof – Küche" : "Lindenhof";
 
     public MainWindow()
     {
@@ -30,7 +31,7 @@ public partial class MainWindow : Window
         UserRole.Text = $"{Session.User.RoleLabel} · {Session.User.Email}";
         VersionText.Text = "Version " + AppInfo.Version;
         SubTitle.Text = IsKitchen ? "R E S T A U R A N T   ·   K Ü C H E" : "R E S T A U R A N T";
-        Title = IsKitchen ? "Lindenhof – Küche" : "Lindenhof";
+        Title = BaseTitle;
 
         if (IsKitchen)
         {
@@ -124,7 +125,7 @@ public partial class MainWindow : Window
         var visible = Session.PendingVisible();
         SetBadge(BellBadge, BellBadgeText, visible.Count);
         MaintBanner.Visibility = Session.Poller.Maintenance ? Visibility.Visible : Visibility.Collapsed;
-        Title = (p.Orders.Count + p.Reservations.Count > 0 ? $"({p.Orders.Count + p.Reservations.Count}) " : "") + (IsKitchen ? "Lindenhof – Küche" : "Lindenhof");
+        Title = (p.Orders.Count + p.Reservations.Count > 0 ? $"({p.Orders.Count + p.Reservations.Count}) " : "") + BaseTitle;
         if (NotifPopup.IsOpen) RenderNotifications();
     }
 
