@@ -58,18 +58,18 @@ public static class Fmt
 
     public static readonly StatusInfo[] OrderStatuses =
     [
-        new("new",        "Neu",                   "Neu – wartet auf Annahme",  "#3A2A0F", "#FFD27A", "#7A5A2C", "\uF0F3", 0),
-        new("preparing",  "In Zubereitung",        "In Zubereitung",            "#3B1F12", "#FFB38A", "#7A422C", "\uE4F1", 1),
-        new("ready",      "Fertig / Unterwegs",    "Fertig / Unterwegs",        "#13283A", "#8CC8FF", "#2C527A", "\uF290", 2),
-        new("done",       "Abgeschlossen",         "Abgeschlossen",             "#12301D", "#8FE0A8", "#2C6B42", "\uF00C", 3),
-        new("cancelled",  "Storniert",             "Storniert",                 "#341515", "#FF9E9E", "#6B2C2C", "\uF00D", 4),
+        new("new",        "Neu",                   "Neu – wartet auf Annahme",  "#3A2A0F", "#FFD27A", "#7A5A2C", Icons.Bell, 0),
+        new("preparing",  "In Zubereitung",        "In Zubereitung",            "#3B1F12", "#FFB38A", "#7A422C", Icons.FireBurner, 1),
+        new("ready",      "Fertig / Unterwegs",    "Fertig / Unterwegs",        "#13283A", "#8CC8FF", "#2C527A", Icons.BagShopping, 2),
+        new("done",       "Abgeschlossen",         "Abgeschlossen",             "#12301D", "#8FE0A8", "#2C6B42", Icons.Check, 3),
+        new("cancelled",  "Storniert",             "Storniert",                 "#341515", "#FF9E9E", "#6B2C2C", Icons.Xmark, 4),
     ];
 
     public static readonly StatusInfo[] ReservationStatuses =
     [
-        new("pending",   "Offen",     "Offen – wartet auf Bestätigung", "#3A2A0F", "#FFD27A", "#7A5A2C", "\uF252", 0),
-        new("confirmed", "Bestätigt", "Bestätigt",                      "#12301D", "#8FE0A8", "#2C6B42", "\uF00C", 1),
-        new("cancelled", "Abgesagt",  "Abgesagt",                       "#341515", "#FF9E9E", "#6B2C2C", "\uF00D", 2),
+        new("pending",   "Offen",     "Offen – wartet auf Bestätigung", "#3A2A0F", "#FFD27A", "#7A5A2C", Icons.HourglassHalf, 0),
+        new("confirmed", "Bestätigt", "Bestätigt",                      "#12301D", "#8FE0A8", "#2C6B42", Icons.Check, 1),
+        new("cancelled", "Abgesagt",  "Abgesagt",                       "#341515", "#FF9E9E", "#6B2C2C", Icons.Xmark, 2),
     ];
 
     public static StatusInfo OrderStatus(string key)

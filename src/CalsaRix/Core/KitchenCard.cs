@@ -26,7 +26,7 @@ namespace CalsaRix.Core
         public bool HasDayTag => DayTag.Length > 0;
 
         public string Method => K.Method == "delivery" ? "Lieferung" : "Abholung";
-        public string MethodIcon => K.Method == "delivery" ? Core.Icons.Motorcycle : Core.Icons.BagShopping;
+        public string MethodIcon => K.Method == "delivery" ? Icons.Motorcycle : Icons.BagShopping;
         public string MethodBg => K.Method == "delivery" ? "#13283A" : "#2A1E15";
         public string MethodFg => K.Method == "delivery" ? "#8CC8FF" : "#F6D98B";
 

@@ -11,7 +11,7 @@ namespace CalsaRix.Core
         public string Created { get; init; } = "";
         public string Ago => Fmt.Ago(Created);
         public string ActionLabel => IsOrder ? "Annehmen" : "Bestätigen";
-        public string Icon => IsOrder ? Core.Icons.Receipt : Core.Icons.CalendarCheck;
+        public string Icon => IsOrder ? Icons.Receipt : Icons.CalendarCheck;
         public string IconBg => IsOrder ? "#D6733F" : "#2F6B4A";
 
         public static NotifItem From(Order o) => new()

@@ -23,8 +23,8 @@ public sealed class OrderRow
     public string Phone => O.Customer.Phone;
 
     public string Method => O.IsDelivery ? "Lieferung" : "Abholung";
-    /// <summary>Nerd-Font-Glyphen für Lieferung bzw. Abholung.</summary>
-    public string MethodIcon => O.IsDelivery ? "\uF21C" : "\uF290";
+    /// <summary>Font-Awesome-Glyphen für Lieferung bzw. Abholung.</summary>
+    public string MethodIcon => O.IsDelivery ? Icons.Motorcycle : Icons.BagShopping;
 
     public string Total => Fmt.Money(O.Total);
     public string Ago => Fmt.Ago(O.Created);

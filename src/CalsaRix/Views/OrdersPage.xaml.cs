@@ -83,11 +83,11 @@ public partial class OrdersPage : UserControl, IPage, IDisposable
         var transfersOpen = _orders.Count(o => o.TransferOpen);
         var notInPos = _orders.Count(o => o.Status == "done" && !o.Pos);
         Summary.Children.Clear();
-        AddChip("\uF543", $"{active.Count} Bestellung(en)" + (_orders.Count > active.Count ? " (ohne Stornos)" : ""));
-        AddChip("\uF153", "Umsatz " + Fmt.Money(active.Sum(o => o.Total)));
-        if (transfersOpen > 0) AddChip("\uF252", $"{transfersOpen} Überweisung ausstehend", warn: true);
-        if (notInPos > 0) AddChip("\uF788", $"{notInPos} nicht in der Kasse erfasst", warn: true);
-        if (_unpaidOther > 0) AddChip("\uF071", $"An anderen Tagen {_unpaidOther} unbezahlte Überweisung(en)", warn: true);
+        AddChip(Icons.Receipt, $"{active.Count} Bestellung(en)" + (_orders.Count > active.Count ? " (ohne Stornos)" : ""));
+        AddChip(Icons.Euro, "Umsatz " + Fmt.Money(active.Sum(o => o.Total)));
+        if (transfersOpen > 0) AddChip(Icons.HourglassHalf, $"{transfersOpen} Überweisung ausstehend", warn: true);
+        if (notInPos > 0) AddChip(Icons.CashRegister, $"{notInPos} nicht in der Kasse erfasst", warn: true);
+        if (_unpaidOther > 0) AddChip(Icons.Warning, $"An anderen Tagen {_unpaidOther} unbezahlte Überweisung(en)", warn: true);
 
         // Filter chips.
         Chips.Children.Clear();

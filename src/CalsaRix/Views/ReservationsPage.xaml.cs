@@ -56,9 +56,9 @@ public partial class ReservationsPage : UserControl, IPage, IDisposable
         var pending = _items.Count(r => r.Status == "pending");
 
         Summary.Children.Clear();
-        AddChip("\uF274", $"{active.Count} Reservierung(en)");
-        AddChip("\uF0C0", $"{active.Sum(r => r.Persons)} Pers.");
-        if (pending > 0) AddChip("\uF252", $"{pending} wartet auf Bestätigung", warn: true);
+        AddChip(Icons.CalendarCheck, $"{active.Count} Reservierung(en)");
+        AddChip(Icons.Users, $"{active.Sum(r => r.Persons)} Pers.");
+        if (pending > 0) AddChip(Icons.HourglassHalf, $"{pending} wartet auf Bestätigung", warn: true);
 
         Chips.Children.Clear();
         AddFilter("all", "Alle", _items.Count);
