@@ -60,9 +60,9 @@ public sealed class ApiClient : IDisposable
 
     private async Task<JsonObject> SendAsync(string action, object? data, CancellationToken ct)
     {
-        var body = (data == null
+        var body = data == null
                 ? new JsonObject()
-                : JsonSerializer.SerializeToNode(data, Json) as JsonObject ?? [])!;
+                : JsonSerializer.SerializeToNode(data, Json) as JsonObject ?? [];
         body["action"] = action;
         body["version"] = AppVersion;
 
